@@ -56,7 +56,7 @@ public sealed class EndpointConfig
 
     public int GetPort()
     {
-        if (Port is > 0)
+        if (TryGetUri() is null && Port is > 0)
         {
             return Port.Value;
         }

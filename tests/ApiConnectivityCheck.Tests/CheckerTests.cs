@@ -25,11 +25,12 @@ public class CheckerTests
     };
 
     [Fact]
-    public void EndpointConfig_TakesHostFromUrlAndPortFromPortOrScheme()
+    public void EndpointConfig_TakesHostAndPortFromUrlBeforeHostAndPort()
     {
         var both = new EndpointConfig { Url = "https://localhost/api", Host = "other", Port = 8443 };
         Assert.Equal("localhost", both.GetHost());
-        Assert.Equal(8443, both.GetPort());
+        Assert.Equal(443, both.GetPort());
+        Assert.Equal(8443, new EndpointConfig { Host = "localhost", Port = 8443 }.GetPort());
         Assert.Equal(443, new EndpointConfig { Url = "https://localhost/" }.GetPort());
         Assert.Equal(80, new EndpointConfig { Url = "http://localhost/" }.GetPort());
         Assert.Equal(8080, new EndpointConfig { Url = "http://localhost:8080/" }.GetPort());
