@@ -88,12 +88,12 @@ public sealed class HttpChecker
             {
                 CheckType = "http",
                 Result = result,
-                Summary = $"HTTP {(int)response.StatusCode} {response.StatusCode}",
+                Summary = $"HTTP {statusCode} {response.StatusCode}",
                 Detail = string.Join(Environment.NewLine, new[]
                 {
                     $"RequestUri: {requestUri}",
                     $"FinalUri: {finalUri}",
-                    $"Status: {(int)response.StatusCode} {response.StatusCode}",
+                    $"Status: {statusCode} {response.StatusCode}",
                     $"Version: {response.Version}",
                     headerSummary,
                     inspection?.Detail ?? ""
